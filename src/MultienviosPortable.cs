@@ -36,10 +36,10 @@ namespace MultienviosPortable
   public static RSACryptoServiceProvider Rsa(){return new RSACryptoServiceProvider(3072,new CspParameters(24)){PersistKeyInCsp=false};}
   public static string Publica(){using(var s=typeof(FirmaLicencias).Assembly.GetManifestResourceStream("RENDALIA.Publica.xml"))using(var r=new StreamReader(s))return r.ReadToEnd();}
   /// <summary>
-  /// The 13 characters skipped are exactly the "RENDALIA-REQ1." prefix; Equipo, Carpeta and
+  /// The 14 characters skipped are exactly the "RENDALIA-REQ1." prefix; Equipo, Carpeta and
   /// Instalacion must all be non-blank.
   /// </summary>
-  public static XElement LeerSolicitud(string request){if(!request.Trim().StartsWith("RENDALIA-REQ1."))throw new Exception("La solicitud de activación no es válida.");var root=XElement.Parse(Encoding.UTF8.GetString(UnB64(request.Trim().Substring(13))));if((string)root.Element("Producto")!=Producto||new[]{"Equipo","Carpeta","Instalacion"}.Any(n=>string.IsNullOrWhiteSpace((string)root.Element(n))))throw new Exception("La solicitud está incompleta.");return root;}
+  public static XElement LeerSolicitud(string request){if(!request.Trim().StartsWith("RENDALIA-REQ1."))throw new Exception("La solicitud de activación no es válida.");var root=XElement.Parse(Encoding.UTF8.GetString(UnB64(request.Trim().Substring(14))));if((string)root.Element("Producto")!=Producto||new[]{"Equipo","Carpeta","Instalacion"}.Any(n=>string.IsNullOrWhiteSpace((string)root.Element(n))))throw new Exception("La solicitud está incompleta.");return root;}
   public static string Emitir(string request,string privateXml,string cliente,bool vincularCarpeta,DateTime? vence,int duracionMeses=0){
    var req=LeerSolicitud(request);
    var payload=new XElement("Licencia",

@@ -400,11 +400,8 @@ namespace MultienviosPortable
 			// unpositioned or blank.
 			control.CreateControl();
 			control.PerformLayout();
-			using (Bitmap bitmap = new Bitmap(control.Width, control.Height))
-			{
-				control.DrawToBitmap(bitmap, new Rectangle(0, 0, bitmap.Width, bitmap.Height));
-				bitmap.Save(path, ImageFormat.Png);
-			}
+			// Mono's DrawToBitmap leaves out child controls, so each control is drawn in turn.
+			PopupRedondo.Guardar(control, 0, path);
 			control.Dispose();
 		}
 		private void BloquearShell(bool running)
@@ -572,7 +569,7 @@ namespace MultienviosPortable
 					}
 					else
 					{
-						IniciarWeb();
+						PedirCuenta();
 					}
 				}
 				catch (Exception ex)

@@ -34,7 +34,7 @@ public partial class Ventana:Form{
         var folder=Path.Combine(Cache,Guid.NewGuid().ToString("N"));Directory.CreateDirectory(folder);
         var copy=Path.Combine(folder,Path.GetFileName(full));File.Copy(full,copy);archivosCache[full]=copy;return copy;
     }
-    void GuardarAutomatico(){ if(cargando||VistaProducto.Render)return;Directory.CreateDirectory(Path.GetDirectoryName(ProyectoActual));foreach(var c in filas)if(!string.IsNullOrWhiteSpace(c.Archivo))c.Archivo=Cachear(c.Archivo);imagenComun=Cachear(imagenComun);Proyecto.Guardar(ProyectoActual,Datos(),mensajeComun.Text,imagenComun);RefrescarProyectos(); }
+    void GuardarAutomatico(){ if(cargando||VistaProducto.Render)return;Directory.CreateDirectory(Path.GetDirectoryName(proyectoActivo));foreach(var c in filas)if(!string.IsNullOrWhiteSpace(c.Archivo))c.Archivo=Cachear(c.Archivo);imagenComun=Cachear(imagenComun);Proyecto.Guardar(proyectoActivo,Datos(),mensajeComun.Text,imagenComun);RefrescarProyectos(); }
     void Cambio(){tabla.Refresh();Actualizar();ProgramarGuardado();}
 void Importar(){
  using(var d=new OpenFileDialog{Filter="Proyectos, Excel y listas|*.mwp;*.xlsx;*.xlsm;*.csv|Proyecto Multienvios|*.mwp",Title="Abrir proyecto o importar Excel"}) if(d.ShowDialog(this)==DialogResult.OK) ImportarComercial(d.FileName);
@@ -46,7 +46,7 @@ void Importar(){
 void Cargar(string path){try{var data=Path.GetExtension(path).Equals(".mwp",StringComparison.OrdinalIgnoreCase)?Proyecto.Leer(path,Cache):new DatosProyecto{Lista=Archivos.Leer(path)};cargando=true;autoGuardar.Stop();var l=data.Lista;filas.Clear();foreach(var c in l.Filas)filas.Add(c);inicio.Value=l.Inicio;chat.Value=l.Chat;buscar.Value=l.Buscar;cargar.Value=l.Cargar;entre.Value=l.Entre;pais.Text=l.Pais;mensajeComun.Text=data.Mensaje;imagenComun=data.Imagen;imagenElegida.Text=imagenComun==""?"Sin adjunto":NombreImagen(imagenComun);sesion="";Edicion.Asegurar(filas,30);estado.Text="Proyecto abierto. Los cambios se guardan automáticamente.";}catch(Exception e){Error(e);}finally{cargando=false;Actualizar();}}
 void GuardarLista(){
  // The current project was just saved, so choosing that same file skips a second write.
- try{tabla.EndEdit();GuardarAutomatico();using(var d=new SaveFileDialog{Filter="Proyecto Multienvios (incluye imágenes)|*.mwp",FileName="Mi-lista.mwp"}) if(d.ShowDialog(this)==DialogResult.OK){if(!Path.GetFullPath(d.FileName).Equals(Path.GetFullPath(ProyectoActual),StringComparison.OrdinalIgnoreCase))Proyecto.Guardar(d.FileName,Datos(),mensajeComun.Text,imagenComun);estado.Text="Proyecto guardado: lista e imágenes dentro de un solo archivo.";}}catch(Exception e){Error(e);}
+ try{tabla.EndEdit();GuardarAutomatico();using(var d=new SaveFileDialog{Filter="Proyecto Multienvios (incluye imágenes)|*.mwp",FileName="Mi-lista.mwp"}) if(d.ShowDialog(this)==DialogResult.OK){if(!Path.GetFullPath(d.FileName).Equals(Path.GetFullPath(proyectoActivo),StringComparison.OrdinalIgnoreCase))Proyecto.Guardar(d.FileName,Datos(),mensajeComun.Text,imagenComun);estado.Text="Proyecto guardado: lista e imágenes dentro de un solo archivo.";}}catch(Exception e){Error(e);}
 }
 void Agregar(){filas.Add(new Contacto{Fila=filas.Count==0?2:filas.Max(c=>c.Fila)+1});tabla.CurrentCell=tabla.Rows[tabla.Rows.Count-1].Cells[1];tabla.BeginEdit(true);}
 IEnumerable<int>Seleccion(){return tabla.SelectedCells.Cast<DataGridViewCell>().Select(c=>c.RowIndex).Distinct().Where(i=>i>=0&&i<filas.Count);} 
@@ -80,52 +80,12 @@ void PausaTexto(){pausar.Text=pausa?"Continuar (F8)":"Pausar (F8)";}
 /// other id requests a stop.
 /// </summary>
 protected override void WndProc(ref Message m){if(m.Msg==0x312&&activo){if(m.WParam.ToInt32()==1){pausa=!pausa;PausaTexto();}else cancelar=true;}base.WndProc(ref m);}
-async Task Esperar(int ms){
- // Paused time never counts toward the wait, because ms only drops while not paused. A cancel
- // returns at the next 250 ms tick. For example, 5000 ms takes 20 unpaused ticks, and a value that
- // is not a multiple of 250 simply goes below zero.
- while(ms>0 || pausa){if(cancelar)return;await Task.Delay(250);if(!pausa)ms-=250;}
-}
 /// <summary>
 /// The session file and project are saved before the log line is written. CR and LF are replaced so
 /// each event stays on one line.
 /// </summary>
 void Diario(Contacto c,string eventName){Archivos.Guardar(sesion,filas);GuardarAutomatico();File.AppendAllText(log,DateTimeOffset.Now.ToString("o")+"\t"+c.Fila+"\t"+c.Numero+"\t"+eventName.Replace('\r',' ').Replace('\n',' ')+Environment.NewLine,new UTF8Encoding(true));}
 bool Elegible(Contacto c){return Edicion.TieneDatos(c)&&c.Fila>=inicio.Value&&(!omitir.Checked||c.Estado=="Pendiente"||string.IsNullOrWhiteSpace(c.Estado));}
-async Task Ejecutar(bool validar){
- if(activo)return;tabla.EndEdit();Lista config=Datos();if(validar && !MensajesIguales(filas)){var d=MessageBox.Show(this,"Hay números con mensajes distintos.\n\nSí = enviar esta vista previa\nNo = aplicar el mensaje común antes de enviar\nCancelar = volver.",Text,MessageBoxButtons.YesNoCancel,MessageBoxIcon.Question,MessageBoxDefaultButton.Button2);if(d==DialogResult.Cancel)return;if(d==DialogResult.No){AplicarMensaje();config=Datos();}}
- // The queue holds Fila values, not rows, so each row is looked up again and skipped if it was
- // removed.
- var cola=filas.Where(Elegible).Select(c=>c.Fila).ToList();if(cola.Count==0){Error(new Exception("No hay filas para procesar."));return;}
- if(!validar&&MessageBox.Show(this,"Se enviarán "+cola.Count+" mensajes, uno por número y sin repetir. ¿Continuar?",Text,MessageBoxButtons.OKCancel,MessageBoxIcon.Warning)!=DialogResult.OK)return;
- SetActivo(true);cancelar=false;pausa=false;PausaTexto();sesion=validar?Archivos.Inicio(baseDir,"Pruebas-"+Environment.MachineName):log;
- int listo=0,errores=0;Exception ultimo=null;
- try{using(var web=new WhatsAppWeb(sesion)){web.OpenChat();estado.Text="Abre WhatsApp Web si no aparece comunicación y pulsa dos veces en su chat.";foreach(var numero in cola){if(cancelar)break;var c=filas.FirstOrDefault(f=>f.Fila==numero);if(c==null)continue;try{c.Estado="Procesando";Cambio();estado.Text=(validar?"Prueba: ":"Enviando: ")+(listo+1)+" de "+cola.Count+" · "+c.Numero;var t=new CancellationTokenSource(TimeSpan.FromMinutes(5));
-// The five-minute timeout also sets the stop flag. When a stop is already requested, no
-// registration is made, and disposing the default registration does nothing.
-using(var reg=cancelar?default(CancellationTokenRegistration):t.Token.Register(()=>cancelar=true)){
-var item=new{numero=c.Numero,fila=c.Fila,mensaje=c.Mensaje,archivo=c.Archivo,nombre=c.Nombre,documento=c.Documento};
-var call=validar?web.Probar(item,config,t.Token):web.Enviar(item,config,t.Token);
-// Polls every 150 ms until about 750 ms have been counted, then every second. A stop only leaves
-// the polling loop, and the call is still awaited below.
-int mientras=0;while(!call.IsCompleted){if(cancelar)break;mientras+=150;await Task.Delay(mientras<750?150:1000);}
-// A timeout becomes an error for this row, so the catch below marks it and ends the run.
-if(t.IsCancellationRequested){await Task.Delay(300);throw new TimeoutException("WhatsApp no terminó la operación a tiempo.");}
-await call;
-// In a test, "Texto preparado" counts as "Listo". "Imagen sin texto" becomes "Imagen listo", and
-// any other result is stored as given.
-if(!t.IsCancellationRequested){listo++;string paso=call.Result;c.Estado=paso=="Listo"||validar&&paso=="Texto preparado"?"Listo":paso=="Imagen sin texto"?"Imagen listo":paso;
-Diario(c,(validar?"ProbarPrevio":"MensajeFinal")+":"+paso);estado.Text=(validar?"Prueba lista: ":"Enviado: ")+listo+" de "+cola.Count;}
-if(t.IsCancellationRequested)cancelar=true;}}catch(Exception ex){
- c.Estado="Error";errores++;ultimo=ex;Diario(c,"Error:"+ex.Message);
- // Later rows with the same number are marked "No enviado" so a retry does not skip them silently.
- // Only rows after the failing one in list order are marked.
- var n=filas.IndexOf(c);foreach(var famp in filas.Where(x=>x.Numero==c.Numero && filas.IndexOf(x)>n))famp.Estado="No enviado";
- // The first error ends the whole run.
- break;
-}Cambio();if(cancelar)break;if(!validar&&listo<cola.Count)await Esperar(Entre());}}
- estado.Text=(validar?"Pruebas: ":"Completado: ")+listo+" listos · "+errores+" con error.";Archivos.Guardar(sesion,filas);
- }finally{SetActivo(false);if(ultimo!=null)Error(ultimo);}}
 void SetActivo(bool b){activo=b;foreach(var c in new Control[]{tabla,importar,guardar,nuevo,adjuntar,reset,iniciar,simular,inicio,chat,buscar,cargar,entre,pais,omitir,soloTexto})c.Enabled=!b;foreach(var c in extras)c.Enabled=!b;pausar.Enabled=detener.Enabled=b;BloquearShell(b);}
 
 /// <summary>
@@ -137,5 +97,5 @@ async Task Portapapeles(Action action){Exception error=null;for(int i=0;i<10;i++
 /// The row is at most 300 px per plan and centered. For example, 3 plans in a 1200 px host take 900
 /// px starting at x=150.
 /// </summary>
-Control CrearPlanes(EstadoLicencia state,Action<PlanComercial>seleccionar){var available=PlanComercial.Disponibles(state);var host=new Panel{Dock=DockStyle.Fill,Margin=Padding.Empty};var row=new TableLayoutPanel{ColumnCount=Math.Max(1,available.Length),RowCount=1,Margin=Padding.Empty};host.Controls.Add(row);host.SizeChanged+=(s,e)=>row.SetBounds(Math.Max(0,(host.Width-Math.Min(host.Width,available.Length*300))/2),0,Math.Min(host.Width,available.Length*300),host.Height);for(int i=0;i<available.Length;i++){row.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100f/available.Length));var plan=available[i];var item=new TarjetaPlan(plan){Dock=DockStyle.Fill,Margin=new Padding(5,3,5,6)};item.Contratar+=(s,e)=>{seleccionar(plan);ComprarEnWeb(plan);};ayuda.SetToolTip(item,plan.Meses==12?"67% redondeado frente a 12 pagos de US$4.99 (US$59.88).":"Contratar "+plan.Nombre+" · "+plan.Vigencia+" por US$"+plan.Precio);row.Controls.Add(item,i,0);}return host;}
+Control CrearPlanes(EstadoLicencia state,Action<PlanComercial>seleccionar){var available=PlanComercial.Disponibles(state);var host=new Panel{Dock=DockStyle.Fill,Margin=Padding.Empty};var row=new TableLayoutPanel{ColumnCount=Math.Max(1,available.Length),RowCount=1,Margin=Padding.Empty};host.Controls.Add(row);host.SizeChanged+=(s,e)=>row.SetBounds(Math.Max(0,(host.Width-Math.Min(host.Width,available.Length*300))/2),0,Math.Min(host.Width,available.Length*300),host.Height);for(int i=0;i<available.Length;i++){row.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100f/available.Length));var plan=available[i];var item=new TarjetaPlan(plan){Dock=DockStyle.Fill,Margin=new Padding(5,3,5,6)};item.Contratar+=(s,e)=>{seleccionar(plan);ComprarLicencia(plan);};ayuda.SetToolTip(item,plan.Meses==12?"67% redondeado frente a 12 pagos de US$4.99 (US$59.88).":"Contratar "+plan.Nombre+" · "+plan.Vigencia+" por US$"+plan.Precio);row.Controls.Add(item,i,0);}return host;}
 }}

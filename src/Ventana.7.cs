@@ -78,39 +78,5 @@ namespace MultienviosPortable {
             }
             if(cancelar) throw new OperationCanceledException();
         }
-        async Task Ejecutar(bool validar){
-            var pendientes=PerfilActual.ModoEnvio=="individual_adjunto"?PoliticaLote.OrdenEnvio(filas,true,PerfilActual.AdjuntoPorContacto).Where(PoliticaLote.SelectorAdjuntos(filas,out _).Contains).ToList():validar?filas.Where(MotorLote.Elegible).ToList():filas.Where(c=>c.Estado!="Enviada").ToList();
-            foreach(var c in pendientes){
-                bool completa=PerfilActual.ModoEnvio=="individual_adjunto";
-                if(PerfilActual.ModoEnvio==PerfilEnvio.EnviarMultiples&&len>=MotorEnvio.MaximoPorSesion(filas.Count,PerfilActual.Template,PerfilActual.Mensajes))break;
-                c.Estado="Procesando";c.Mensaje="";tabla.Refresh();estado.Text="Preparando "+c.Numero+"…";
-                string motivo=ValidarFila(c);
-                if(motivo!=""){c.Estado="Error";c.Mensaje=motivo;tabla.Refresh();continue;}
-                // Every send after the first waits until fin has passed, checking every 700 ms.
-                bool primero=len==0;while(!primero&&DateTime.UtcNow<=fin){await Esperar(700);}
-                if(cancelar||(Nativo.GetAsyncKeyState(27)&0x8000)!=0) throw new OperationCanceledException();
-                while(pausa){await Esperar(100);if(cancelar||(Nativo.GetAsyncKeyState(27)&0x8000)!=0) throw new OperationCanceledException();}
-                estado.Text="Enviando a "+c.Numero+"…";
-                try{await EnviarChat(c.Numero,ConfiguracionEnvio.SeleccionarMensaje(lanzados,PerfilActual.Template,PerfilActual.Mensajes,PerfilActual.Normalizar(mensajes.Text)),completa?Adjunto(c):archivo.Text);
-                    c.Estado="Enviada";c.Mensaje="Pedido de envío por WhatsApp Web";len++;
-                }catch(Exception ex){c.Estado="Error";c.Mensaje=ex.Message;len=3;}
-                if(completa||(PerfilActual.ModoEnvio==PerfilEnvio.EnviarMultiples&&len>=MotorEnvio.MaximoPorSesion(filas.Count,PerfilActual.Template,PerfilActual.Mensajes)))await Esperar(ConfiguracionEnvio.EsperaTrasChat);
-                tabla.Refresh();
-                lanzados++;
-                // Random.Next excludes its upper bound, hence the +1. For example, 2.5–4 s gives
-                // 2500–4000 ms inclusive.
-                int espera=(int)random.Next((int)(PerfilActual.EsperaMinima*1000),(int)(PerfilActual.EsperaMaxima*1000)+1);
-                // The wait is split into steps of at most 100 ms so pause and Escape are checked
-                // during it.
-                for(int t=0;t<espera;t+=100){await Esperar(Math.Min(100,espera-t));}
-                // The rest triggers only when len is a positive multiple of DescansoCada.
-                // descanso() runs on every pass either way.
-                bool dormir=len>0&&len%ConfiguracionEnvio.DescansoCada==0;descanso();
-                // The rest length is drawn in seconds and converted to ms, waited in 500 ms steps,
-                // and it ends early on cancelar.
-                if(dormir){reinicio.Enabled=true;for(int t=0;t<ConfiguracionEnvio.Descanso.Next(ConfiguracionEnvio.DescansoMinimo,ConfiguracionEnvio.DescansoMaximo+1)*1000&&!cancelar;t+=500)await Esperar(500);}
-            }
-            activo=false;estado.Text="Proceso terminado.";tabla.Refresh();
-        }
     }
 }

@@ -41,7 +41,7 @@ namespace MultienviosPortable
 
             if (!validar)
             {
-                try { await PrepararMotorWeb(); }
+                try { await GarantizarWhatsAppVinculado(); }
                 catch (Exception ex) { Error(ex); return; }
                 await Task.Delay(1);
             }
@@ -118,7 +118,7 @@ namespace MultienviosPortable
                         tabla.Refresh();
                         try
                         {
-                            await EnviarPorWeb(tel, c.Mensaje, adj);
+                            await EnviarChat(tel, c.Mensaje, adj);
                             // This marks that WhatsApp Web showed a new message, not that it was
                             // delivered.
                             c.Estado = "Procesado"; Diario(c, "Mensaje nuevo detectado en WhatsApp Web; entrega no confirmada"); ok++;

@@ -60,7 +60,7 @@ namespace MultienviosPortable {
             PruebasInterfaz.Check(vencio&&ticks>=2,"Operación sin respuesta vence y la interfaz sigue procesando eventos",result);}
             var core=navegadorWeb.CoreWebView2;bool avisoSalida=false;
             // Accepting the BeforeUnload prompt lets the navigation continue with no dialog shown.
-            core.ScriptDialogOpening+=(s,a)=>{avisoSalida=true;if(a.Kind==CoreWebView2ScriptDialogKind.BeforeUnload)a.Accept();};
+            core.ScriptDialogOpening+=(s,a)=>{avisoSalida=true;if(a.Kind==CoreWebView2ScriptDialogKind.Beforeunload)a.Accept();};
             // A real click gives the page user activation, which browsers require before they
             // raise a beforeunload prompt.
             await core.CallDevToolsProtocolMethodAsync("Input.dispatchMouseEvent","{\"type\":\"mousePressed\",\"x\":20,\"y\":20,\"button\":\"left\",\"clickCount\":1}");

@@ -136,79 +136,13 @@ public partial class Ventana : Form
         relojLicenciaWeb.Tick += async (_, _) =>
         {
             // Ticks do nothing while a send is running or the window is hidden.
-            if (!IsDisposed && Visible && !activo) await SincronizarLicenciaWeb();
+            if (!IsDisposed && Visible && !activo) await ConsultarLicenciaWebSilencioso();
         };
         relojLicenciaWeb.Start();
-        Shown += async (_, _) =>
-        {
-            if (!Visible || activo) return;
-            try { await navegadorWeb.EnsureCoreWebView2Async(); }
-            catch
-            {
-                estadoWeb.Text = "WebView2 no está disponible. Comprueba Windows Update o la instalación de la aplicación.";
-                return;
-            }
-            navegadorWeb.CoreWebView2.PermissionRequested += (_, e) =>
-            {
-                // Only notification requests are granted. Every other permission keeps its default
-                // handling.
-                if (e.PermissionKind == CoreWebView2PermissionKind.Notifications)
-                    e.State = CoreWebView2PermissionState.Allow;
-            };
-            navegadorWeb.CoreWebView2.NavigateToString(WebCatalogo.HtmlPlanes(Plan, Sesion, EsOscuro(), MultienviosGeneralSistema.Tema.GuardarAutomatico));
-        };
         FormClosed += (_, _) =>
         {
             relojLicenciaWeb.Stop(); relojLicenciaWeb.Dispose();
         };
-    }
-
-    private async Task SincronizarLicenciaWeb()
-    {
-        // Guards against overlap, because the timer keeps ticking while a query is still awaited.
-        // The flag is cleared in finally, so a failed query does not block later ones.
-        if (consultandoWeb) return;
-        consultandoWeb = true;
-        try
-        {
-            var consulta = await Servidor.ConsultarLicencia(Sesion);
-            // An unchanged response signature skips everything below. This avoids reloading the
-            // plans page every 15 s.
-            if (IsDisposed || !DatosVinculadosLicencia(consulta) || licencias.FirmaCache == consulta.Respuesta)
-                return;
-            ultimoEstadoWeb = licencias.Aplicar(consulta.Datos, consulta.Respuesta, "activa", false);
-            // "multi" is tested before "profesional", so a plan named "Profesional Multi" maps to
-            // "multi". Any other name maps to "individual".
-            Plan = licencias.Estado.Plan.ToLowerInvariant().Contains("multi") ? "multi" : licencias.Estado.Plan.ToLowerInvariant().Contains("profesional") ? "profesional" : "individual";
-            var etiqueta = licencias.Estado.Plan.Trim();
-            lista.Controls["lblLicencia"]!.Text = etiqueta;
-            plan.Text = etiqueta; plan.Visible = etiqueta != "";
-            DibujarFusibles(licencias.Estado);
-            ActualizarEstadoMensajes(licencias.Estado);
-            navegadorWeb.CoreWebView2.NavigateToString(WebCatalogo.HtmlPlanes(Plan, Sesion, EsOscuro(), MultienviosGeneralSistema.Tema.GuardarAutomatico));
-            if (licencias.Estado.Mostrar == MostrarEstado.LICENCIA_INVALIDA)
-                await LicenciaInvalida(licencias.Estado.Mensaje,
-                    VistaProducto.Oculto && licencias.Estado.Intentos >= 3);
-        }
-        catch { }
-        finally { consultandoWeb = false; }
-    }
-
-    private async void ComprarEnWeb(PlanComercial plan)
-    {
-        // Buying the current plan again is allowed only while ModoLicencia is "servidor_caido" or
-        // "sin_conexion_temporada".
-        if (Plan == plan.Clave && ModoLicencia != "servidor_caido" &&
-            ModoLicencia != "sin_conexion_temporada")
-            return;
-        var anterior = estadoWeb.Text;
-        estadoWeb.Text = "Creando pago seguro…";
-        var (abierto, mensaje) = await ArchivadorPro.AbrirCompraAsync(Sesion, plan.Clave);
-        // When checkout does not open, the earlier status text comes back and the server message
-        // is shown.
-        estadoWeb.Text = abierto ? "Pago abierto. Cuando termine, vuelve a comprobarlo." : anterior;
-        if (!abierto) MessageBox.Show(mensaje, plan.Producto,
-            MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 
     private void InstalarAvisoVinculacion(TableLayoutPanel contenido)
@@ -287,29 +221,6 @@ public partial class Ventana : Form
         avisoVinculacion.Invalidate();
     }
 
-    private async Task<string> LeerVinculacion()
-    {
-        if (webWhatsApp?.CoreWebView2 == null) return "cargando";
-        try
-        {
-            var json = await webWhatsApp.CoreWebView2.ExecuteScriptAsync(ScriptVinculacion);
-            // ExecuteScriptAsync hands back the result as JSON, so a string arrives wrapped in
-            // quotes and must be deserialized. A null result, or any failure, reads as "cargando",
-            // which never shows the linking notice.
-            return new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<string>(json) ?? "cargando";
-        }
-        catch { return "cargando"; }
-    }
-
-    private async Task ComprobarVinculacion()
-    {
-        // Same overlap guard as the licence check, for the 2.5 s ticks.
-        if (revisandoVinculacion || IsDisposed) return;
-        revisandoVinculacion = true;
-        try { MostrarEstadoVinculacion(await LeerVinculacion()); }
-        finally { revisandoVinculacion = false; }
-    }
-
     private IEnumerable<string> ProyectosBusqueda()
     {
         var rutas = Directory.Exists(ProyectosDir)
@@ -356,4 +267,158 @@ public partial class Ventana : Form
     private string ProyectosDir => Path.Combine(baseDir, "Proyectos");
 
     private string PreferenciasPath => Path.Combine(baseDir, ".Datos", "Preferencias.xml");
+
+    private string Cache => Path.Combine(baseDir, ".Datos", "Cache");
+
+    /// <summary>
+    /// Builds the base layout that InicializarComercial reshapes. A file given on the command line
+    /// is opened as a new project once the window is shown.
+    /// </summary>
+    public Ventana(string archivo)
+    {
+        baseDir = AppDomain.CurrentDomain.BaseDirectory;
+        marcos = new HashSet<Form>();
+        fijados = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        botonesTema = new List<Button>(); controlesShell = new List<Control>(); extras = new List<Control>();
+        archivosCache = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        filas = new BindingList<Contacto>();
+        tema = "Sistema"; anchoLateral = 280; firmaProyectos = ""; imagenComun = ""; sesion = ""; log = "";
+        ayuda = new ToolTip();
+        Font = Tipografia.Crear(9.5f);
+        StartPosition = FormStartPosition.CenterScreen;
+        var contenido = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 7 };
+        foreach (var alto in new[] { 40f, 40f, 120f, 60f, 28f, 0f, 40f })
+            contenido.RowStyles.Add(alto == 0 ? new RowStyle(SizeType.Percent, 100) : new RowStyle(SizeType.Absolute, alto));
+        tituloProyecto = new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft };
+        contenido.Controls.Add(tituloProyecto, 0, 0);
+        nuevo = Boton("Pegar números", (_, _) => PegarNumeros());
+        adjuntar = Boton("Imagen para todos", (_, _) => ElegirAdjunto(true));
+        guardar = Boton("Exportar", (_, _) => GuardarLista());
+        importar = Boton("Importar", (_, _) => Importar());
+        reset = Boton("Reintentar", (_, _) => Restablecer());
+        var barra = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false };
+        barra.Controls.AddRange(new Control[] { nuevo, adjuntar, guardar, importar, reset });
+        contenido.Controls.Add(barra, 0, 1);
+        var zona = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 2 };
+        zona.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); zona.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 150));
+        zona.RowStyles.Add(new RowStyle(SizeType.Absolute, 24)); zona.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+        imagenElegida = new Label { Text = "Sin adjunto", Dock = DockStyle.Fill };
+        mensajeComun = new TextoRendalia { Multiline = true, AcceptsReturn = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill, Font = Tipografia.Crear(10) };
+        var aplicar = Boton("Aplicar a todos", (_, _) => AplicarMensaje());
+        extras.Add(aplicar);
+        zona.Controls.Add(new Label { Text = "Mensaje común", Dock = DockStyle.Fill }, 0, 0);
+        zona.Controls.Add(imagenElegida, 1, 0); zona.Controls.Add(mensajeComun, 0, 1); zona.Controls.Add(aplicar, 1, 1);
+        contenido.Controls.Add(zona, 0, 2);
+        inicio = new NumericUpDown { Minimum = 2, Maximum = 1000000, Value = 2 };
+        chat = new NumericUpDown { Minimum = 1, Maximum = 600, Value = 5 };
+        buscar = new NumericUpDown { Minimum = 1, Maximum = 600, Value = 5 };
+        cargar = new NumericUpDown { Minimum = 1, Maximum = 600, Value = 10 };
+        entre = new NumericUpDown { Minimum = 1, Maximum = 600, Value = 5 };
+        pais = new TextoRendalia();
+        omitir = new CheckBox { Text = "Omitir filas ya procesadas o por revisar", Checked = true, AutoSize = true };
+        soloTexto = new CheckBox { Text = "Si falta el adjunto, enviar solo el texto", AutoSize = true };
+        var campaña = new FlowLayoutPanel { Dock = DockStyle.Fill };
+        campaña.Controls.AddRange(new Control[] { inicio, chat, buscar, cargar, entre, pais, omitir, soloTexto });
+        contenido.Controls.Add(campaña, 0, 3);
+        origen = new Label { Dock = DockStyle.Fill };
+        contenido.Controls.Add(origen, 0, 4);
+        tabla = new Hoja { Dock = DockStyle.Fill, AutoGenerateColumns = false, AllowUserToAddRows = false, AllowUserToDeleteRows = false, RowHeadersVisible = false, BorderStyle = BorderStyle.None };
+        foreach (var (titulo, dato) in new[] { ("Fila", "Fila"), ("Número", "Numero"), ("Imagen / archivo", "Archivo"), ("Mensaje", "Mensaje"), ("Estado", "Estado") })
+            tabla.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = titulo, DataPropertyName = dato, SortMode = DataGridViewColumnSortMode.NotSortable });
+        tabla.Columns[0].ReadOnly = tabla.Columns[4].ReadOnly = true;
+        // A typed value goes through Edicion.Poner, so the row returns to Pendiente.
+        tabla.CellParsing += (_, e) =>
+        {
+            if (e.RowIndex < 0 || e.RowIndex >= filas.Count || e.ColumnIndex < 1 || e.ColumnIndex > 3) return;
+            Edicion.Poner(filas[e.RowIndex], e.ColumnIndex, Convert.ToString(e.Value));
+            e.Value = Edicion.Valor(filas[e.RowIndex], e.ColumnIndex); e.ParsingApplied = true;
+            ProgramarGuardado();
+        };
+        tabla.CellEndEdit += (_, _) => { tabla.Refresh(); Actualizar(); };
+        tabla.CellDoubleClick += (_, e) => { if (e.ColumnIndex == 2 && e.RowIndex >= 0) ElegirAdjunto(false); };
+        tabla.Pegar = PegarEnTabla; tabla.Copiar = CopiarTabla; tabla.CopiarAbajo = CopiarSeleccion;
+        tabla.Borrar = () =>
+        {
+            if (activo) return;
+            foreach (DataGridViewCell celda in tabla.SelectedCells)
+                if (celda.ColumnIndex >= 1 && celda.ColumnIndex <= 3 && celda.RowIndex < filas.Count) Edicion.Poner(filas[celda.RowIndex], celda.ColumnIndex, "");
+            Cambio();
+        };
+        tabla.Arrastrar = (columna, desde, hasta) => { if (activo) return; Edicion.Rellenar(filas, columna, desde, hasta); Cambio(); };
+        contenido.Controls.Add(tabla, 0, 5);
+        iniciar = Boton("Iniciar envíos", async (_, _) => await Comenzar(false));
+        simular = Boton("Validar lista", async (_, _) => await Comenzar(true));
+        pausar = Boton("Pausar", (_, _) => { pausa = !pausa; PausaTexto(); });
+        detener = Boton("Detener", (_, _) => cancelar = true);
+        pausar.Enabled = detener.Enabled = false;
+        resumen = new Label { AutoSize = true };
+        progreso = new ProgressBar { Width = 160, Height = 14, Margin = new Padding(8, 10, 8, 0) };
+        estado = new Label { AutoSize = true, Margin = new Padding(0, 6, 0, 0) };
+        var acciones = new FlowLayoutPanel { Dock = DockStyle.Fill };
+        acciones.Controls.AddRange(new Control[] { iniciar, simular, pausar, detener, resumen, progreso, estado });
+        contenido.Controls.Add(acciones, 0, 6);
+        Controls.Add(contenido);
+        tabla.DataSource = filas;
+        autoGuardar = new System.Windows.Forms.Timer { Interval = 1500 };
+        autoGuardar.Tick += (_, _) => { autoGuardar.Stop(); GuardarAutomatico(); };
+        Disposed += (_, _) => autoGuardar.Dispose();
+        InicializarComercial(contenido);
+        if (File.Exists(proyectoActivo)) Cargar(proyectoActivo); else Edicion.Asegurar(filas, 30);
+        Actualizar();
+        FormClosing += (_, _) => { tabla.EndEdit(); autoGuardar.Stop(); GuardarAutomatico(); };
+        Shown += (_, _) =>
+        {
+            AvisarLicenciaTrasladada();
+            if (!string.IsNullOrEmpty(archivo)) ImportarComercial(archivo);
+        };
+    }
+
+    private Lista Datos() => new Lista
+    {
+        Filas = filas.ToList(), Inicio = (int)inicio.Value, Chat = (int)chat.Value, Buscar = (int)buscar.Value,
+        Cargar = (int)cargar.Value, Entre = (int)entre.Value, Pais = pais.Text
+    };
+
+    private void Actualizar()
+    {
+        var numeros = filas.Where(c => !string.IsNullOrWhiteSpace(c.Numero)).ToList();
+        resumen.Text = numeros.Count + " números · " + numeros.Count(c => c.Estado == "Procesado") + " procesados · "
+            + numeros.Count(c => c.Estado == "Pendiente") + " pendientes · "
+            + numeros.Count(c => c.Estado.StartsWith("Error") || c.Estado.StartsWith("Revisar")) + " con error";
+    }
+
+    private void Error(Exception ex) => MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+
+    private static string NombreImagen(string ruta) => (ruta ?? "").Split('\\', '/').Last();
+
+    private Button Boton(string texto, EventHandler click)
+    {
+        var boton = new BotonRendalia { Text = texto, AutoSize = true };
+        boton.Click += click;
+        return boton;
+    }
+
+    // Handlers of the WhatsApp Web core started by PedirCuenta. A page dialog only reaches the
+    // status line.
+    private void lh(string aviso) => estado.Text = aviso;
+
+    private void li(object? sender, CoreWebView2PermissionRequestedEventArgs e) => e.State = CoreWebView2PermissionState.Deny;
+
+    private void lj(object? sender, CoreWebView2NavigationStartingEventArgs e)
+    {
+        MostrarEstadoVinculacion("cargando"); vigilanciaConexion.Start();
+        if (!DestinoWhatsApp(e.Uri) && e.Uri != "about:blank") { e.Cancel = true; ayuda.Show("Abre ese enlace desde tu navegador habitual.", this, 3000); }
+    }
+
+    private void lk(object? sender, CoreWebView2NewWindowRequestedEventArgs e)
+    {
+        e.Handled = true; ayuda.Show("Abre ese enlace desde tu navegador habitual.", this, 3000);
+    }
+
+    private void ll(object? sender, CoreWebView2NavigationCompletedEventArgs e)
+    {
+        vigilanciaConexion.Stop();
+        if (e.IsSuccess) { vistaConexion.Visible = false; navegadorWeb.Visible = true; navegadorWeb.BringToFront(); revisarVinculacion!.Start(); }
+        else MostrarConexion("No hay conexión a Internet.\nRevisa tu conexión y vuelve a intentarlo.");
+    }
 }

@@ -77,7 +77,7 @@ namespace MultienviosPortable {
             InstalarAvisoVinculacion(contenido);
             // Layout runs again on Shown because the final width is only known then; the browser
             // starts after that.
-            plegada = true; ActualizarPanel(); AjustarVistaFija(); Shown += delegate { AjustarVistaFija(); IniciarWeb(); }; FormClosed += delegate { if (navegadorWeb != null) navegadorWeb.Dispose(); };
+            plegada = true; ActualizarPanel(); AjustarVistaFija(); Shown += delegate { AjustarVistaFija(); PedirCuenta(); }; FormClosed += delegate { if (navegadorWeb != null) navegadorWeb.Dispose(); };
         }
         /// <summary>
         /// Skips tiny or unset widths. The list keeps 42%: at 1000 px the splitter sits at 420,
