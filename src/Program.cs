@@ -1,6 +1,8 @@
 using System;
 using Microsoft.Web.WebView2.Core;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Multienvios.Tests")]
+
 namespace MultienviosPortable
 {
     public static class DialogosWeb
