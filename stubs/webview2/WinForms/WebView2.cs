@@ -1,6 +1,6 @@
 // Stand-in for Microsoft's WebView2 (Microsoft.Web.WebView2.WinForms): not Microsoft's code. It hands the
-// work to Debian's Chromium (headless, through Microsoft.Web.WebView2.Core's stand-in). The control only
-// paints DefaultBackgroundColor: the page itself is not drawn.
+// work to Debian's Chromium (headless, through Microsoft.Web.WebView2.Core's stand-in). The control
+// paints DefaultBackgroundColor and, about once a second while shown, a screenshot of the page.
 using System;
 using System.ComponentModel;
 using System.Drawing;
@@ -15,10 +15,33 @@ namespace Microsoft.Web.WebView2.WinForms
         Task inicio;
         Uri pendiente;
         Color fondo = Color.White;
+        Image captura;
+        bool capturando;
+        readonly Timer reloj = new Timer { Interval = 1000 };
 
         public WebView2()
         {
             SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
+            reloj.Tick += async (s, e) => await Capturar();
+        }
+
+        /// <summary>Sizes the headless page to the control and keeps its latest screenshot to paint.</summary>
+        async Task Capturar()
+        {
+            if (capturando || CoreWebView2 == null || !Visible || Width < 10 || Height < 10) return;
+            capturando = true;
+            try
+            {
+                await CoreWebView2.CallDevToolsProtocolMethodAsync("Emulation.setDeviceMetricsOverride", "{\"width\":" + Width + ",\"height\":" + Height + ",\"deviceScaleFactor\":1,\"mobile\":false}");
+                string json = await CoreWebView2.CallDevToolsProtocolMethodAsync("Page.captureScreenshot", "{\"format\":\"png\"}");
+                var datos = System.Text.RegularExpressions.Regex.Match(json, "\"data\":\"([^\"]+)\"").Groups[1].Value.Replace("\\/", "/");
+                var anterior = captura;
+                using (var png = Image.FromStream(new System.IO.MemoryStream(Convert.FromBase64String(datos)))) captura = new Bitmap(png);
+                anterior?.Dispose();
+                Invalidate();
+            }
+            catch { }
+            finally { capturando = false; }
         }
 
         [Browsable(false)]
@@ -50,6 +73,7 @@ namespace Microsoft.Web.WebView2.WinForms
             var vista = await entorno.CrearVista();
             if (IsDisposed) { vista.Cerrar(); throw new ObjectDisposedException(nameof(WebView2)); }
             CoreWebView2 = vista;
+            reloj.Start();
             if (pendiente != null) vista.Navigate(pendiente.AbsoluteUri);
         }
 
@@ -58,10 +82,15 @@ namespace Microsoft.Web.WebView2.WinForms
         public void NavigateToString(string htmlContent) => Vista.NavigateToString(htmlContent);
         public void Reload() => Vista.Reload();
 
-        protected override void OnPaint(PaintEventArgs e) => e.Graphics.Clear(fondo);
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            e.Graphics.Clear(fondo);
+            if (captura != null) e.Graphics.DrawImage(captura, new Rectangle(Point.Empty, captura.Size));
+        }
 
         protected override void Dispose(bool disposing)
         {
+            if (disposing) { reloj.Dispose(); captura?.Dispose(); }
             if (disposing && CoreWebView2 != null) { CoreWebView2.Cerrar(); CoreWebView2 = null; }
             base.Dispose(disposing);
         }
