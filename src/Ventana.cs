@@ -327,11 +327,10 @@ public partial class Ventana : Form
             tabla.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = titulo, DataPropertyName = dato, SortMode = DataGridViewColumnSortMode.NotSortable });
         tabla.Columns[0].ReadOnly = tabla.Columns[4].ReadOnly = true;
         // A typed value goes through Edicion.Poner, so the row returns to Pendiente.
-        tabla.CellParsing += (_, e) =>
+        tabla.CellValueChanged += (_, e) =>
         {
-            if (e.RowIndex < 0 || e.RowIndex >= filas.Count || e.ColumnIndex < 1 || e.ColumnIndex > 3) return;
-            Edicion.Poner(filas[e.RowIndex], e.ColumnIndex, Convert.ToString(e.Value));
-            e.Value = Edicion.Valor(filas[e.RowIndex], e.ColumnIndex); e.ParsingApplied = true;
+            if (cargando || e.RowIndex < 0 || e.RowIndex >= filas.Count || e.ColumnIndex < 1 || e.ColumnIndex > 3) return;
+            Edicion.Poner(filas[e.RowIndex], e.ColumnIndex, Edicion.Valor(filas[e.RowIndex], e.ColumnIndex));
             ProgramarGuardado();
         };
         tabla.CellEndEdit += (_, _) => { tabla.Refresh(); Actualizar(); };
