@@ -315,6 +315,8 @@ public partial class Ventana : Form
         cargar = new NumericUpDown { Minimum = 1, Maximum = 600, Value = 10 };
         entre = new NumericUpDown { Minimum = 1, Maximum = 600, Value = 5 };
         pais = new TextoRendalia();
+        pais.TextChanged += (_, _) => ProgramarGuardado();
+        mensajeComun.TextChanged += (_, _) => ProgramarGuardado();
         omitir = new CheckBox { Text = "Omitir filas ya procesadas o por revisar", Checked = true, AutoSize = true };
         soloTexto = new CheckBox { Text = "Si falta el adjunto, enviar solo el texto", AutoSize = true };
         var campaña = new FlowLayoutPanel { Dock = DockStyle.Fill };
@@ -334,7 +336,9 @@ public partial class Ventana : Form
             ProgramarGuardado();
         };
         tabla.CellEndEdit += (_, _) => { tabla.Refresh(); Actualizar(); };
-        tabla.CellDoubleClick += (_, e) => { if (e.ColumnIndex == 2 && e.RowIndex >= 0) ElegirAdjunto(false); };
+        // The double click also opens the cell editor, which would write the old text back.
+        tabla.CellDoubleClick += (_, e) => { if (e.ColumnIndex == 2 && e.RowIndex >= 0) { tabla.CancelEdit(); tabla.EndEdit(); ElegirAdjunto(false); } };
+        tabla.MouseDown += (_, _) => { if (!tabla.Focused) tabla.Focus(); };
         tabla.Pegar = PegarEnTabla; tabla.Copiar = CopiarTabla; tabla.CopiarAbajo = CopiarSeleccion;
         tabla.Borrar = () =>
         {
@@ -351,7 +355,7 @@ public partial class Ventana : Form
         detener = Boton("Detener", (_, _) => cancelar = true);
         pausar.Enabled = detener.Enabled = false;
         resumen = new Label { AutoSize = true };
-        progreso = new ProgressBar { Width = 160, Height = 14, Margin = new Padding(8, 10, 8, 0) };
+        progreso = new ProgressBar { Width = 120, Height = 14, Margin = new Padding(8, 10, 8, 0) };
         estado = new Label { AutoSize = true, Margin = new Padding(0, 6, 0, 0) };
         var acciones = new FlowLayoutPanel { Dock = DockStyle.Fill };
         acciones.Controls.AddRange(new Control[] { iniciar, simular, pausar, detener, resumen, progreso, estado });

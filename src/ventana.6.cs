@@ -70,7 +70,7 @@ namespace MultienviosPortable {
             FlowLayoutPanel acciones = (FlowLayoutPanel)contenido.GetControlFromPosition(0, 6);
             acciones.WrapContents = true; acciones.SetFlowBreak(detener, true); resumen.Margin = new Padding(0, 6, 0, 0);
             // Row 6 is made taller so the buttons can wrap onto a second line after detener.
-            contenido.RowStyles[6].Height = 77f;
+            contenido.RowStyles[6].Height = 100f;
             tabla.Columns[0].Width = 38; tabla.Columns[1].Width = 112; tabla.Columns[2].Width = 112; tabla.Columns[3].MinimumWidth = 70;
             tabla.Columns[4].AutoSizeMode = DataGridViewAutoSizeColumnMode.None; tabla.Columns[4].Width = 30; tabla.Columns[4].MinimumWidth = 30; tabla.Columns[4].Resizable = DataGridViewTriState.False; tabla.Columns[4].HeaderText = ""; tabla.Columns[4].ToolTipText = "Estado: gris pendiente · verde procesado · ámbar revisar. Procesado no confirma entrega.";
             tabla.CellPainting += PintarIndicador;

@@ -78,6 +78,10 @@ namespace Microsoft.Web.WebView2.Core
                 Cerrar();
                 if (!File.Exists(programa)) throw new WebView2RuntimeNotFoundException("No se encontró Chromium en " + programa + ".");
                 Directory.CreateDirectory(carpeta);
+                // A Chromium left behind by a program that was killed still holds the profile: end it first.
+                if (Directory.Exists("/proc"))
+                    foreach (var dir in Directory.GetDirectories("/proc"))
+                        try { if (File.ReadAllText(Path.Combine(dir, "cmdline")).Contains("--user-data-dir=" + carpeta + "\0")) Process.GetProcessById(int.Parse(Path.GetFileName(dir))).Kill(); } catch { }
                 string puerto = Path.Combine(carpeta, "DevToolsActivePort");
                 File.Delete(puerto);
                 var argumentos = new List<string> { "--headless", "--no-sandbox", "--disable-gpu", "--disable-background-networking", "--disable-component-update",
