@@ -21,7 +21,7 @@ namespace MultienviosPortable.Pruebas
         static void Poner(Form v, params (string numero, string archivo, string mensaje)[] filas)
         {
             var lista = Filas(v);
-            for (int i = 0; i < filas.Length; i++) { lista[i].Numero = filas[i].numero; lista[i].Archivo = filas[i].archivo; lista[i].Mensaje = filas[i].mensaje; }
+            for (int i = 0; i < filas.Length; i++) { Edicion.Poner(lista[i], 1, filas[i].numero); Edicion.Poner(lista[i], 2, filas[i].archivo); Edicion.Poner(lista[i], 3, filas[i].mensaje); }
         }
 
         static void Pulsar(Form v, string boton, string fin, int ms = 60000)
@@ -79,10 +79,20 @@ namespace MultienviosPortable.Pruebas
                     enviados.Select(c => string.Join("\t", c)));
                 var historial = Directory.GetFiles(Path.Combine(Apoyo.Bin, ".Datos", "Historial"));
                 Assert.Contains(historial, h => h.EndsWith(".csv"));
-                Assert.Contains(File.ReadAllText(historial.Single(h => h.EndsWith(".log"))), "50555550203");
+                Assert.Contains("50555550203", File.ReadAllText(historial.Single(h => h.EndsWith(".log"))));
+                // Detener during the pause after a send ends the batch; that row stays processed, the next pending.
+                Apoyo.Campo<NumericUpDown>(v, "entre").Value = 20;
+                Poner(v, ("50555550204", "", "Uno"), ("50555550205", "", "Dos"));
+                Apoyo.Campo<Button>(v, "iniciar").PerformClick();
+                Apoyo.Esperar(() => Filas(v)[0].Estado == "Procesado", 60000, "primera fila");
+                Apoyo.Campo<Button>(v, "detener").PerformClick();
+                Apoyo.Esperar(() => !Apoyo.Campo<bool>(v, "activo"), 10000, "detener");
+                Assert.StartsWith("Detenido.", Estado(v));
+                Assert.Equal("Pendiente", Filas(v)[1].Estado);
+                Poner(v, ("", "", ""), ("", "", ""));
                 // A number the service does not know stops the batch for review, and nothing reaches it.
                 Poner(v, ("5055555", "", "No existe"));
-                Pulsar(v, "iniciar", "Detenido", 120000);
+                Pulsar(v, "iniciar", "Detenido: ", 240000);
                 Assert.StartsWith("Revisar: ", Filas(v)[0].Estado);
                 Assert.DoesNotContain(File.ReadAllLines(registro), l => l.StartsWith("5055555\t"));
             }
