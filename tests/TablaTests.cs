@@ -42,5 +42,27 @@ namespace MultienviosPortable.Pruebas
             }
             finally { Apoyo.Cerrar(v); }
         }
+
+        [Fact]
+        public void ConfiguracionDeEnvioCambiaLaPausaYElCodigoDePaisSeGuardan()
+        {
+            Apoyo.Limpiar();
+            var v = Apoyo.Ventana();
+            var respuestas = Apoyo.Responder(f =>
+            {
+                f.Controls[0].Controls.OfType<NumericUpDown>().Last().Value = 9;
+                f.DialogResult = DialogResult.OK;
+            });
+            try
+            {
+                Apoyo.Llamar(v, "Ajustes");
+                Assert.Equal(9, Apoyo.Campo<NumericUpDown>(v, "entre").Value);
+                Apoyo.Campo<TextBox>(v, "pais").Text = "505";
+                string proyecto = Apoyo.Campo<string>(v, "proyectoActivo");
+                Apoyo.Esperar(() => System.IO.File.Exists(proyecto) && Proyecto.Leer(proyecto, System.IO.Path.Combine(Apoyo.Bin, ".Datos", "Cache")).Lista.Pais == "505", 10000, "país guardado");
+                Assert.Equal(9, Proyecto.Leer(proyecto, System.IO.Path.Combine(Apoyo.Bin, ".Datos", "Cache")).Lista.Entre);
+            }
+            finally { respuestas.Dispose(); Apoyo.Cerrar(v); }
+        }
     }
 }
