@@ -83,5 +83,33 @@ namespace MultienviosPortable.Pruebas
             }
             finally { respuestas.Dispose(); Apoyo.Cerrar(v); }
         }
+
+        [Fact]
+        public void ExportarEImportarLlevanElProyectoConSusAdjuntos()
+        {
+            Apoyo.Limpiar();
+            string destino = System.IO.Path.Combine(Apoyo.Bin, "exportado-prueba.mwp"), imagen = Path.Combine(Apoyo.Bin, "Logo prueba.png");
+            File.Delete(destino);
+            using (var b = new System.Drawing.Bitmap(3, 3)) b.Save(imagen);
+            var v = Apoyo.Ventana();
+            // Mono's save dialog: the path goes into its file-name box, then Save.
+            var respuestas = Apoyo.Responder(f =>
+            {
+                f.Controls.OfType<ComboBox>().First(c => c.Text.EndsWith(".mwp")).Text = destino;
+                f.Controls.OfType<Button>().First(c => c.Text == "Save").PerformClick();
+            });
+            try
+            {
+                Filas(v)[0].Numero = "50555550101"; Filas(v)[0].Archivo = imagen; Filas(v)[0].Mensaje = "Con logo";
+                Apoyo.Llamar(v, "GuardarLista");
+                using (var zip = System.IO.Compression.ZipFile.OpenRead(destino))
+                    Assert.Contains(zip.Entries, e => e.FullName == "adjuntos/00000-Logo prueba.png");
+                Apoyo.Llamar(v, "ImportarComercial", destino);
+                Assert.Equal(Path.Combine(Apoyo.Proyectos, "exportado-prueba.mwp"), Activo(v));
+                Assert.Equal("Con logo", Filas(v)[0].Mensaje);
+                Assert.True(File.Exists(Filas(v)[0].Archivo) && Filas(v)[0].Archivo != imagen);
+            }
+            finally { respuestas.Dispose(); Apoyo.Cerrar(v); }
+        }
     }
 }
