@@ -7,8 +7,9 @@ sh "$raiz/stubs/fuentes/preparar.sh"
 export FONTCONFIG_FILE="$raiz/stubs/fuentes/fonts.conf"
 servidores=""
 if [ -z "${DISPLAY:-}" ]; then
-  Xvfb :57 -screen 0 1600x1000x24 -nolisten tcp >/dev/null 2>&1 & servidores="$!"
-  export DISPLAY=:57
+  pantalla=57; while [ -e /tmp/.X$pantalla-lock ]; do pantalla=$((pantalla + 1)); done
+  Xvfb :$pantalla -screen 0 1600x1000x24 -nolisten tcp >/dev/null 2>&1 & servidores="$!"
+  export DISPLAY=:$pantalla
 fi
 export WHATSAPP_REGISTRO=${WHATSAPP_REGISTRO:-$raiz/.Datos/whatsapp-enviados.log}
 mkdir -p "$(dirname "$WHATSAPP_REGISTRO")"
