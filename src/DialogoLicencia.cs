@@ -118,8 +118,8 @@ namespace MultienviosPortable
                 activacion.Controls.Add(copy, 1, 0);
                 var codigoLabel = new Label { Text = "Pega el código de licencia recibido", Dock = DockStyle.Fill, Tag = "suave" };
                 activacion.Controls.Add(codigoLabel, 0, 1);
-                var recuperar = new LinkLabel { Text = "Recuperar compra", Dock = DockStyle.Fill, Margin = new Padding(9, 0, 0, 0), Font = Tipografia.Crear(8.5f, FontStyle.Regular), AccessibleName = "Recuperar compra" };
-                recuperar.LinkClicked += async (_, __) => await RecuperarCompra();
+                var recuperar = new BotonRendalia { Text = "Recuperar compra", Tag = "fantasma", Dock = DockStyle.Fill, Margin = new Padding(5, 0, 0, 0), Padding = Padding.Empty, Font = Tipografia.Crear(8.5f, FontStyle.Regular), AccessibleName = "Recuperar compra" };
+                recuperar.Click += async (_, __) => await RecuperarCompra();
                 activacion.Controls.Add(recuperar, 1, 1);
                 Codigo = new TextoRendalia { Multiline = true, BorderStyle = BorderStyle.FixedSingle, Dock = DockStyle.Fill, ScrollBars = ScrollBars.None, AccessibleName = "Código de licencia recibido" };
                 activacion.Controls.Add(Codigo, 0, 2);

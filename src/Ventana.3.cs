@@ -86,6 +86,7 @@ namespace MultienviosPortable
 				Edicion.Asegurar(filas, 30);
 				sesion = "";
 				cargando = false;
+				Actualizar();
 				GuardarAutomatico();
 				RefrescarProyectos();
 				GuardarPreferencias();

@@ -37,6 +37,7 @@ namespace MultienviosPortable {
                     cargando = true; filas.Clear(); mensajeComun.Text = ""; imagenComun = ""; imagenElegida.Text = "Sin adjunto";
                     proyectoActivo = ArchivosProyecto.Libre(ProyectosDir, "Nueva campaña");
                     inicio.Value = 2; Edicion.Asegurar(filas, 30); cargando = false; GuardarAutomatico();
+                    Actualizar();
                 }
             }
             firmaProyectos = ""; RefrescarProyectos(); GuardarPreferencias();

@@ -11,6 +11,15 @@ namespace MultienviosPortable.Pruebas
     {
         static string Activo(Form v) => Apoyo.Campo<string>(v, "proyectoActivo");
         static BindingList<Contacto> Filas(Form v) => Apoyo.Campo<BindingList<Contacto>>(v, "filas");
+        const string Ceros = "0 números · 0 procesados · 0 pendientes · 0 con error";
+
+        /// <summary>Gives the open project one number and returns the summary line.</summary>
+        static string UnNumero(Form v)
+        {
+            Filas(v)[0].Numero = "50555550101";
+            Apoyo.Llamar(v, "Cambio");
+            return Apoyo.Campo<Label>(v, "resumen").Text;
+        }
 
         static void Menu(Form v, string ruta, string accion) =>
             ((ContextMenuStrip)Apoyo.Llamar(v, "CrearMenuProyecto", new FilaProyecto { Ruta = ruta }))
@@ -56,7 +65,9 @@ namespace MultienviosPortable.Pruebas
             });
             try
             {
+                Assert.StartsWith("1 números", UnNumero(v));
                 Apoyo.Llamar(v, "NuevoProyecto");
+                Assert.Equal(Ceros, Apoyo.Campo<Label>(v, "resumen").Text);
                 string nuevo = Activo(v);
                 Assert.True(File.Exists(nuevo));
                 Menu(v, nuevo, "Renombrar");
@@ -80,6 +91,11 @@ namespace MultienviosPortable.Pruebas
                 Apoyo.Llamar(v, "VaciarPapelera");
                 Apoyo.Esperar(() => !Directory.EnumerateFiles(Path.Combine(Apoyo.Proyectos, "Papelera")).Any(), 10000, "vaciar");
                 Assert.True(File.Exists(renombrado));
+                // Archiving the only project left opens a blank one, and the summary shows it.
+                Menu(v, Path.Combine(Apoyo.Proyectos, "Mi primera campaña.mwp"), "Archivar");
+                Assert.StartsWith("1 números", UnNumero(v));
+                Menu(v, renombrado, "Archivar");
+                Assert.Equal(Ceros, Apoyo.Campo<Label>(v, "resumen").Text);
             }
             finally { respuestas.Dispose(); Apoyo.Cerrar(v); }
         }
