@@ -228,9 +228,9 @@ namespace MultienviosPortable
    string app=Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory).TrimEnd('\\')+"\\";
    string dir=Path.GetDirectoryName(Path.GetFullPath(lista)).TrimEnd('\\')+"\\";
    string full=Path.GetFullPath(file);
-   // Files under the list folder or the program folder are stored relative to the list folder, so
-   // the latter may contain "..\" segments.
-   if(full.StartsWith(dir,StringComparison.OrdinalIgnoreCase)||full.StartsWith(app,StringComparison.OrdinalIgnoreCase))
+   // Files under the list folder, or under the program folder on the list's drive, are stored
+   // relative to the list folder, so the latter may contain "..\" segments.
+   if(full.StartsWith(dir,StringComparison.OrdinalIgnoreCase)||full.StartsWith(app,StringComparison.OrdinalIgnoreCase)&&string.Equals(Path.GetPathRoot(app),Path.GetPathRoot(dir),StringComparison.OrdinalIgnoreCase))
     return Uri.UnescapeDataString(new Uri(dir).MakeRelativeUri(new Uri(full)).ToString()).Replace('/','\\');
    return file;
   }

@@ -260,9 +260,9 @@ namespace MultienviosPortable
 				// dialog returns OK.
 				NumericUpDown numericUpDown = new NumericUpDown
 				{
-					Value = array[i].Value,
 					Minimum = array[i].Minimum,
 					Maximum = array[i].Maximum,
+					Value = array[i].Value,
 					Dock = DockStyle.Top
 				};
 				list.Add(numericUpDown);

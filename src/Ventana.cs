@@ -422,6 +422,6 @@ public partial class Ventana : Form
     {
         vigilanciaConexion.Stop();
         if (e.IsSuccess) { vistaConexion.Visible = false; navegadorWeb.Visible = true; navegadorWeb.BringToFront(); revisarVinculacion!.Start(); }
-        else MostrarConexion("No hay conexión a Internet.\nRevisa tu conexión y vuelve a intentarlo.");
+        else if (e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled) MostrarConexion("No hay conexión a Internet.\nRevisa tu conexión y vuelve a intentarlo.");
     }
 }

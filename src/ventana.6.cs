@@ -134,7 +134,7 @@ namespace MultienviosPortable {
                 navegadorWeb.CoreWebView2.NavigationCompleted += (s, e) => {
                     vigilanciaConexion.Stop();
                     if (e.IsSuccess) { vistaConexion.Visible = false; navegadorWeb.Visible = true; navegadorWeb.BringToFront(); revisarVinculacion.Start(); }
-                    else MostrarConexion("No hay conexión a Internet.\nRevisa tu conexión y vuelve a intentarlo.");
+                    else if (e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled) MostrarConexion("No hay conexión a Internet.\nRevisa tu conexión y vuelve a intentarlo.");
                 };
                 navegadorWeb.Source = new Uri("https://web.whatsapp.com/");
             } catch (Exception ex) { estadoWeb.Text = "WhatsApp Web necesita WebView2.\n" + ex.Message; }

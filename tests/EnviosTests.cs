@@ -115,6 +115,11 @@ namespace MultienviosPortable.Pruebas
                 ServicePointManager.ServerCertificateValidationCallback = (a, b, c, d) => true;
                 new WebClient().DownloadString("https://127.0.0.1:8444/vincular");
                 Apoyo.Esperar(() => !aviso.Visible && Apoyo.Campo<string>(v, "estadoVinculacion") == "conectado", 30000, "vinculado");
+                // A navigation away from WhatsApp Web is cancelled, and the session stays in view.
+                object web = Apoyo.Campo<Control>(v, "navegadorWeb");
+                Apoyo.Llamar(web.GetType().GetProperty("CoreWebView2").GetValue(web), "Navigate", "https://ejemplo.com/");
+                Apoyo.Esperar(() => Apoyo.Campo<string>(v, "estadoVinculacion") == "conectado", 10000, "sesión tras el enlace");
+                Assert.False(Apoyo.Campo<Control>(v, "vistaConexion").Visible);
             }
             finally
             {

@@ -55,6 +55,7 @@ namespace MultienviosPortable.Pruebas
             });
             try
             {
+                Apoyo.Campo<NumericUpDown>(v, "inicio").Value = 150;
                 Apoyo.Llamar(v, "Ajustes");
                 Assert.Equal(9, Apoyo.Campo<NumericUpDown>(v, "entre").Value);
                 Apoyo.Campo<TextBox>(v, "pais").Text = "505";

@@ -112,14 +112,14 @@ namespace Microsoft.Web.WebView2.Core
 
         public void Reload() => Ir(Source, "Page.reload", "{}");
 
-        /// <summary>Raises NavigationStarting (Cancel stops it), then sends the navigation without waiting.
+        /// <summary>Raises NavigationStarting (Cancel stops it and completes it as OperationCanceled), then sends the navigation without waiting.
         /// A failed navigation's error text is read on the reading thread, before the error page's load
         /// event, so NavigationCompleted can report it.</summary>
         void Ir(string uri, string metodo, string parametros)
         {
             var inicio = new CoreWebView2NavigationStartingEventArgs(uri);
             NavigationStarting?.Invoke(this, inicio);
-            if (inicio.Cancel) return;
+            if (inicio.Cancel) { Subir(() => NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(false, CoreWebView2WebErrorStatus.OperationCanceled))); return; }
             errorNavegacion = CoreWebView2WebErrorStatus.Unknown;
             canal.Enviar(metodo, parametros, sesion, r => { if (r.TryGetValue("errorText", out object e) && e is string t && t != "") errorNavegacion = Estado(t); });
         }
